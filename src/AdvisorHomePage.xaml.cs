@@ -1,0 +1,7 @@
+using Microsoft.Maui.Controls;
+
+namespace Indigo;
+
+public partial class AdvisorHomePage : ContentPage
+{
+}

@@ -1,0 +1,21 @@
+using Microsoft.Maui.Graphics;
+
+namespace Indigo.Models
+{
+    public class EndpointViewModel
+    {
+        public string ExtensionNumber { get; set; } = "";
+        public string DeviceState { get; set; } = "";
+        /// <summary>
+        /// Only the exact "Not in use" shows as Online; any other value, even empty, shows
+        /// unchanged.
+        /// </summary>
+        public string StatusText =>
+                DeviceState == "Not in use" ? "Online" : DeviceState;
+
+    public Color StatusColor =>
+                DeviceState == "Not in use"
+                  ? Colors.Lime
+                  : Colors.OrangeRed;
+    }
+}
