@@ -45,7 +45,7 @@ public partial class AdvisorHomePage
             });
             highlight.Setters.Add(new Setter
             {
-                Property = Frame.BorderColorProperty,
+                Property = Microsoft.Maui.Controls.Frame.BorderColorProperty,
                 Value = FindResource("AuraVioletSoft")
             });
             card.Triggers.Add(highlight);

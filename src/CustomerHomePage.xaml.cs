@@ -7,6 +7,48 @@ using global::Microsoft.Maui.Controls.Internals;
 
 public partial class CustomerHomePage : ContentPage
 {
+    private CollectionView EndpointsListView;
+
+    public CustomerHomePage()
+    {
+        InitializeComponent();
+        BindingContext = IPlatformApplication.Current!.Services.GetRequiredService<Indigo.Models.HomeViewModel>();
+    }
+
+    private Indigo.Models.HomeViewModel Model => (Indigo.Models.HomeViewModel)BindingContext;
+
+    private async void OnRequestSessionClicked(object sender, EventArgs e) =>
+        await Model.RequestSessionAsync((string)((Button)sender).CommandParameter);
+
+    private async void OnReviewComplianceClicked(object sender, EventArgs e) => await Model.ReviewReadinessAsync();
+
+    private sealed partial class EndpointTemplateContext
+    {
+        internal object[]? parentValues;
+        internal CustomerHomePage root = null!;
+    }
+
+    /// <summary>Builds the card of the customer's own pending request: who was asked and how long it stays open.</summary>
+    private sealed class RequestTemplateContext
+    {
+        internal object[]? parentValues;
+        internal CustomerHomePage root = null!;
+
+        internal object LoadDataTemplate()
+        {
+            var card = new Frame { Margin = new Thickness(0, 6) };
+            card.SetValue(VisualElement.StyleProperty, root.LookupResource("ElevatedCard"));
+            var nameLabel = new Label();
+            nameLabel.SetBinding(Label.TextProperty, new Binding("CounterpartyName"));
+            nameLabel.SetValue(VisualElement.StyleProperty, root.LookupResource("CardTitle"));
+            var remainingLabel = new Label();
+            remainingLabel.SetBinding(Label.TextProperty, new Binding("RemainingText"));
+            remainingLabel.SetValue(VisualElement.StyleProperty, root.LookupResource("Caption"));
+            card.Content = new VerticalStackLayout { Children = { nameLabel, remainingLabel } };
+            return card;
+        }
+    }
+
     /// <summary>
     /// Registers the list under its name and also assigns the field, so the field is set before any
     /// other member reads it.

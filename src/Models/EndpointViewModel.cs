@@ -6,6 +6,14 @@ namespace Indigo.Models
     {
         public string ExtensionNumber { get; set; } = "";
         public string DeviceState { get; set; } = "";
+        public string DisplayName { get; set; } = "";
+        public string Bio { get; set; } = "";
+        public string Roles { get; set; } = "";
+        public bool IsAdvisor { get; set; }
+        public decimal AdvisorRatePerMinute { get; set; }
+        public bool IsRequestable { get; set; }
+        public bool IsSessionRestricted { get; set; }
+        public string SessionEligibilityMessage { get; set; } = "";
         /// <summary>
         /// Only the exact "Not in use" shows as Online; any other value, even empty, shows
         /// unchanged.

@@ -1,0 +1,3 @@
+namespace Indigo.Services;
+
+public sealed record ProfilePhotoSelection(byte[] Bytes, string ContentType);

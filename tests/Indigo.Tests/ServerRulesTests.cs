@@ -1,0 +1,32 @@
+using Xunit;
+
+namespace Indigo.Tests;
+
+public class ServerRulesTests
+{
+    [Fact]
+    public async Task Requests_Expire_AndSessions_ChargeEachStartedMinute_NotBelowZero()
+    {
+        var server = await Harness.StartServerAsync();
+        var start = DateTimeOffset.UtcNow;
+        server.Now = () => start;
+        var advisor = await Peer.SignUpAsync(server, "Ann", 2);
+        var customer = await Peer.SignUpAsync(server, "Cora");
+        await customer.TopUpAsync(server, 5);
+
+        await customer.SendAsync(new { type = "requestSession", extension = "1001" });
+        await advisor.WaitForAsync("requests", m => m.GetProperty("incoming").GetArrayLength() == 1);
+        server.Now = () => start.AddSeconds(60);
+        await customer.SendAsync(new { type = "refresh" });
+        await advisor.WaitForAsync("requests", m => m.GetProperty("incoming").GetArrayLength() == 0);
+
+        await customer.SendAsync(new { type = "requestSession", extension = "1001" });
+        await advisor.SendAsync(new { type = "requestSession", extension = "1002" });
+        await advisor.WaitForAsync("profile", m => m.GetProperty("sessionWith").GetString() == "Cora");
+        server.Now = () => start.AddSeconds(121);
+        advisor.Leave();
+        var profile = await customer.WaitForAsync("profile", m => m.GetProperty("sessionWith").ValueKind == System.Text.Json.JsonValueKind.Null
+            && m.GetProperty("balance").GetDecimal() < 5);
+        Assert.Equal(0, profile.GetProperty("balance").GetDecimal());
+    }
+}
