@@ -198,8 +198,6 @@ public sealed class BackendServer
             return $"{other.Name} is in a session right now.";
         if (me.Balance < other.Rate)
             return $"Your balance is below one minute at {other.Name}'s rate. Top up first.";
-        if (_requests.Any(r => r.Customer == me && r.Advisor == other))
-            return $"You have already asked {other.Name}.";
         _requests.Add(new Request(Guid.NewGuid().ToString("N"), me, other, Now() + RequestLifetime));
         return null;
     }

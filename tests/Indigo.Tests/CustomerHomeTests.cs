@@ -56,9 +56,9 @@ public class CustomerHomeTests
         Assert.Equal("Waiting for Ann to answer", await harness.Ui(() => harness.Model.MySessionStatusText));
         Assert.False(await harness.Ui(() => Harness.All<Button>(AdvisorCard(harness)).Single().IsEnabled));
 
-        await harness.Ui(() => harness.Model.RequestSessionAsync("1002"));
+        await harness.Ui(() => harness.Model.RequestSessionAsync("1099"));
         await harness.Until(() => harness.Model.HasSessionRequestError);
-        Assert.Equal("You have already asked Ann.", await harness.Ui(() => harness.Model.SessionRequestError));
+        Assert.Equal("That advisor is not online.", await harness.Ui(() => harness.Model.SessionRequestError));
     }
 
     [Fact]

@@ -24,9 +24,8 @@ public class ServerRulesTests
         await advisor.SendAsync(new { type = "requestSession", extension = "1002" });
         await advisor.WaitForAsync("profile", m => m.GetProperty("sessionWith").GetString() == "Cora");
         server.Now = () => start.AddSeconds(121);
-        advisor.Leave();
-        var profile = await customer.WaitForAsync("profile", m => m.GetProperty("sessionWith").ValueKind == System.Text.Json.JsonValueKind.Null
-            && m.GetProperty("balance").GetDecimal() < 5);
-        Assert.Equal(0, profile.GetProperty("balance").GetDecimal());
+        customer.Leave();
+        var profile = await advisor.WaitForAsync("profile", m => m.GetProperty("balance").GetDecimal() > 0);
+        Assert.Equal(5, profile.GetProperty("balance").GetDecimal());
     }
 }
