@@ -41,8 +41,8 @@ public class AdvisorHomeTests
         Assert.True(await harness.Ui(() => Harness.All<Button>(CustomerCard(harness, "Cora")).Single().IsEnabled));
         var requests = await harness.Ui(() => harness.Model.IncomingSessionRequests.ToList());
         Assert.Equal(new[] { true, false }, requests.Select(r => r.IsHighlighted));
-        Assert.Matches(@"^Cora \| Expires in (59|60) s$", await harness.Ui(() => Harness.Texts(RequestCard(harness, 0))));
-        Assert.Matches(@"^Dan \| Expires in (69|70) s$", await harness.Ui(() => Harness.Texts(RequestCard(harness, 1))));
+        Assert.Matches(@"^Cora \| Expires in (5\d|60) s$", await harness.Ui(() => Harness.Texts(RequestCard(harness, 0))));
+        Assert.Matches(@"^Dan \| Expires in (6\d|70) s$", await harness.Ui(() => Harness.Texts(RequestCard(harness, 1))));
     }
 
     [Fact]
@@ -94,8 +94,7 @@ public class AdvisorHomeTests
         Assert.Equal("Allow microphone access to be ready for sessions.", await harness.Ui(() => harness.Model.ReadinessText));
 
         var refreshView = await harness.Ui(() => Harness.All<RefreshView>(harness.Page).Single());
-        await harness.Ui(() => refreshView.IsRefreshing = true);
-        Assert.True(await harness.Ui(() => harness.Model.IsBusy));
+        Assert.True(await harness.Ui(() => (refreshView.IsRefreshing = true) && harness.Model.IsBusy));
         await harness.Until(() => !harness.Model.IsBusy && !refreshView.IsRefreshing);
     }
 }

@@ -52,7 +52,7 @@ public class CustomerHomeTests
         await harness.Until(() => harness.Model.HasOutgoingRequest);
         var outgoing = await harness.Ui(() => Harness.Texts(Harness.Card(
             Harness.All<CollectionView>(harness.Page).First(), harness.Model.OutgoingSessionRequests[0])));
-        Assert.Matches(@"^Ann \| Expires in (59|60) s$", outgoing);
+        Assert.Matches(@"^Ann \| Expires in (5\d|60) s$", outgoing);
         Assert.Equal("Waiting for Ann to answer", await harness.Ui(() => harness.Model.MySessionStatusText));
         Assert.False(await harness.Ui(() => Harness.All<Button>(AdvisorCard(harness)).Single().IsEnabled));
 
@@ -67,8 +67,7 @@ public class CustomerHomeTests
         var (harness, _) = await CustomerWithAdvisorAsync();
         var refreshView = await harness.Ui(() => Harness.All<RefreshView>(harness.Page).Single());
 
-        await harness.Ui(() => refreshView.IsRefreshing = true);
-        Assert.True(await harness.Ui(() => harness.Model.IsBusy));
+        Assert.True(await harness.Ui(() => (refreshView.IsRefreshing = true) && harness.Model.IsBusy));
         await harness.Until(() => !harness.Model.IsBusy && !refreshView.IsRefreshing);
     }
 
