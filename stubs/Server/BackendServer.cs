@@ -6,6 +6,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Hosting;
 
 namespace Indigo.Server;
 
@@ -76,6 +77,9 @@ public sealed class BackendServer
         await _app.StartAsync();
         Url = $"ws://127.0.0.1:{port}/ws";
     }
+
+    /// <summary>Ends when the process is asked to stop (Ctrl+C, SIGTERM).</summary>
+    public Task WaitForShutdownAsync() => _app!.WaitForShutdownAsync();
 
     public async Task StopAsync()
     {

@@ -4,4 +4,4 @@ using Indigo.Server;
 var server = new BackendServer();
 await server.StartAsync(args.Length > 0 ? int.Parse(args[0]) : 5080);
 Console.WriteLine($"Backend stand-in listening on {server.Url}");
-await Task.Delay(Timeout.Infinite);
+await server.WaitForShutdownAsync();
