@@ -38,7 +38,7 @@ public partial class SignupPage : ContentPage
         {
             await _ws.SignupAsync(name, BioEntry.Text ?? "", isAdvisor, rate);
         }
-        catch (Exception ex) when (ex is WebSocketException or InvalidOperationException or HttpRequestException)
+        catch (Exception ex) when (ex is WebSocketException or InvalidOperationException)
         {
             OnError(ex.Message);
         }

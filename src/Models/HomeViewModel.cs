@@ -65,7 +65,6 @@ public class HomeViewModel : INotifyPropertyChanged
     public async Task RefreshAsync()
     {
         IsBusy = true;
-        Changed();
         if (!await TrySendAsync(_ws.RefreshAsync))
         {
             IsBusy = false;

@@ -14,7 +14,7 @@ public class AppStartupService : IAppStartupService
         {
             await _ws.ConnectAsync();
         }
-        catch (Exception ex) when (ex is WebSocketException or HttpRequestException)
+        catch (WebSocketException)
         {
             // The link stays down; signing up connects again.
         }

@@ -1,5 +1,4 @@
 using System.Net.WebSockets;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Indigo.Models;
@@ -109,7 +108,7 @@ public class WebsocketService
                 text.Write(buffer, 0, result.Count);
                 if (!result.EndOfMessage)
                     continue;
-                var message = JsonSerializer.Deserialize<ServerMessage>(Encoding.UTF8.GetString(text.ToArray()), Json)!;
+                var message = JsonSerializer.Deserialize<ServerMessage>(text.ToArray(), Json)!;
                 text.SetLength(0);
                 Raise(message);
             }

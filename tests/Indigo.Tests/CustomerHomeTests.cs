@@ -18,6 +18,16 @@ public class CustomerHomeTests
         return (harness, advisor);
     }
 
+    /// <summary>Ready for sessions, with $10.00 paid in.</summary>
+    private static async Task<(Harness, Peer)> FundedCustomerWithAdvisorAsync()
+    {
+        var (harness, advisor) = await CustomerWithAdvisorAsync();
+        await harness.Ui(() => Harness.Click(harness.Page, "Review"));
+        await harness.TopUpAsync(10);
+        await harness.Until(() => harness.Model.MyBalanceText == "$10.00");
+        return (harness, advisor);
+    }
+
     private static View AdvisorCard(Harness harness) =>
         Harness.Card(harness.Page.FindByName<CollectionView>("EndpointsListView"), harness.Model.ConnectedEndpoints[0]);
 
@@ -40,10 +50,7 @@ public class CustomerHomeTests
     [Fact]
     public async Task RequestWithBalance_ShowsOutgoingCardAndWaits_RefusalShowsError()
     {
-        var (harness, _) = await CustomerWithAdvisorAsync();
-        await harness.Ui(() => Harness.Click(harness.Page, "Review"));
-        await harness.TopUpAsync(10);
-        await harness.Until(() => harness.Model.MyBalanceText == "$10.00");
+        var (harness, _) = await FundedCustomerWithAdvisorAsync();
         var card = await harness.Ui(() => AdvisorCard(harness));
         Assert.Contains("Your balance covers 4 min", await harness.Ui(() => Harness.Texts(card)));
         Assert.True(await harness.Ui(() => Harness.All<Button>(card).Single().IsEnabled));
@@ -92,10 +99,7 @@ public class CustomerHomeTests
     [Fact]
     public async Task Summary_FollowsTheServersPushes()
     {
-        var (harness, advisor) = await CustomerWithAdvisorAsync();
-        await harness.Ui(() => Harness.Click(harness.Page, "Review"));
-        await harness.TopUpAsync(10);
-        await harness.Until(() => harness.Model.MyBalanceText == "$10.00");
+        var (harness, advisor) = await FundedCustomerWithAdvisorAsync();
         Assert.Equal("No session", await harness.Ui(() => harness.Model.MySessionStatusText));
 
         await harness.Ui(() => harness.Model.RequestSessionAsync("1002"));
