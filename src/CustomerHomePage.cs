@@ -1,9 +1,9 @@
-namespace Indigo;
+using Indigo.Models;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Internals;
 
-using global::System;
-using global::Microsoft.Maui;
-using global::Microsoft.Maui.Controls;
-using global::Microsoft.Maui.Controls.Internals;
+namespace Indigo;
 
 public partial class CustomerHomePage : ContentPage
 {
@@ -12,10 +12,10 @@ public partial class CustomerHomePage : ContentPage
     public CustomerHomePage()
     {
         InitializeComponent();
-        BindingContext = IPlatformApplication.Current!.Services.GetRequiredService<Indigo.Models.HomeViewModel>();
+        BindingContext = IPlatformApplication.Current!.Services.GetRequiredService<HomeViewModel>();
     }
 
-    private Indigo.Models.HomeViewModel Model => (Indigo.Models.HomeViewModel)BindingContext;
+    private HomeViewModel Model => (HomeViewModel)BindingContext;
 
     private async void OnRequestSessionClicked(object sender, EventArgs e) =>
         await Model.RequestSessionAsync((string)((Button)sender).CommandParameter);
