@@ -24,14 +24,12 @@ public partial class CustomerHomePage : ContentPage
 
     private sealed partial class EndpointTemplateContext
     {
-        internal object[]? parentValues;
         internal CustomerHomePage root = null!;
     }
 
     /// <summary>Builds the card of the customer's own pending request: who was asked and how long it stays open.</summary>
     private sealed class RequestTemplateContext
     {
-        internal object[]? parentValues;
         internal CustomerHomePage root = null!;
 
         internal object LoadDataTemplate()
@@ -150,7 +148,6 @@ public partial class CustomerHomePage : ContentPage
         outgoingRequestsView.ItemSizingStrategy = ItemSizingStrategy.MeasureAllItems;
         var requestTemplateContext = new RequestTemplateContext
         {
-            parentValues = new object[] { requestTemplate, outgoingRequestsView, rootGrid, this },
             root = this,
         };
         requestTemplate.LoadTemplate = requestTemplateContext.LoadDataTemplate;
@@ -165,7 +162,6 @@ public partial class CustomerHomePage : ContentPage
         endpointsView.ItemSizingStrategy = ItemSizingStrategy.MeasureAllItems;
         var endpointTemplateContext = new EndpointTemplateContext
         {
-            parentValues = new object[] { endpointTemplate, endpointsView, refreshView, rootGrid, this },
             root = this,
         };
         endpointTemplate.LoadTemplate = endpointTemplateContext.LoadDataTemplate;
