@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using Indigo.Models;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
-using Button = Microsoft.Maui.Controls.Button;
-using Image = Microsoft.Maui.Controls.Image;
 
 namespace Indigo;
 
